@@ -574,7 +574,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// The left anchor is clamped to at most SafeBack bars back.
         /// </summary>
         private int SafeBar(int b) { return Math.Max(b, CurrentBar - SafeBack); }
-        private double Tick { get { return Instrument.MasterInstrument.TickSize; } }
         private bool Rt { get { return State == State.Realtime; } }
 
         private void DrawRect(string tag, int leftBar, double top, int rightBar, double bot, Brush border, Brush fill, int fillOpacity)

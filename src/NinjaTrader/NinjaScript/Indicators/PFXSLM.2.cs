@@ -18,23 +18,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// </summary>
         private double Tick { get { return TickSize > 0 ? TickSize : 0.01; } }
 
-        // ---- inputs ----
-        public bool RunBE { get; set; }
-        public GaldalinSlmSameBar SameBar { get; set; }
-        public bool UseSession { get; set; }
-        public GaldalinSlmSessTz SessionTz { get; set; }
-        public int SessionStart { get; set; }
-        public int SessionEnd { get; set; }
-        public bool TimeExit { get; set; }
-        public int TimeExitBars { get; set; }
-
-        // ---- private state ----
-        private TimeZoneInfo nyTz, ukTz;
-        private int dM1Uncertain;   // count of uncertain one-minute resolutions
-        private int S_M1 = -1;      // 1-minute series index (-1 = not available)
-        // The last completed bar per series.
-        private readonly Dictionary<int, CompletedBar> completed = new Dictionary<int, CompletedBar>();
-
         // ---- method ----
         private bool PivotHighAt(int n)
         {

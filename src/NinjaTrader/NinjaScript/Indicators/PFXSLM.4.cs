@@ -16,7 +16,6 @@ using NinjaTrader.Gui.Chart;
 using NinjaTrader.Gui.Tools;
 using NinjaTrader.NinjaScript.DrawingTools;
 using SharpDX;
-using SharpDX.DirectWrite;
 using DrawingPoint = System.Windows.Point;
 using MediaBrush = System.Windows.Media.Brush;
 #endregion

@@ -378,7 +378,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// Sealed. Finishing rows bypass the eligibility check so end-of-run rows are still
         /// written.
         /// </summary>
-        private bool Event(string ev, string reason, Setup s, Sig g, double A)
+        private bool Event(string ev, string reason, Setup s, Sig g, double A = double.NaN)
         {
             if (!finishing && !EventsEligible())
                 return false;
