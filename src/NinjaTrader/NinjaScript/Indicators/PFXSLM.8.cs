@@ -194,9 +194,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                         show = nearZones.Any(t => TagFamily(d.Tag, t));
                     else if (d.Tag.StartsWith("GALDALIN_PS"))
                         show = false;
-                    else if (d.Tag.StartsWith("GALDALIN_SH") && d.Tag.Length > 6 && char.IsDigit(d.Tag[6]))
+                    else if (d.Tag.StartsWith("GALDALIN_SH") && d.Tag.Length > 11 && char.IsDigit(d.Tag[11]))
                         show = false;
-                    else if (d.Tag.StartsWith("GALDALIN_K") || d.Tag.StartsWith("GALDALIN_SM"))
+                    else if (d.Tag.StartsWith("GALDALIN_K") || d.Tag.StartsWith("GALDALIN_SS"))
                         show = Math.Abs(d.Price - Close[0]) <= band;
                 }
 
@@ -432,6 +432,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 {
                     TeldeRa.SlmDisplay.Store store = TeldeRa.SlmDisplay.Store.Load(linksPath);
                     TradeLinks = store.Links;
+                    if (store.HasViewPreferences)
+                    {
+                        ReviewChart = store.Review;
+                        PanelDetails = store.Details;
+                    }
                 }
             }
             catch (Exception ex)

@@ -131,7 +131,7 @@ public string RetestKind="", Checklist="", CheckWhy="";
         }
         // Toggling links saves through the host callback when one is set, otherwise to the
         // standalone store, then forces a redraw.
-        TeldeRa.SlmDisplay.Frame frame=new TeldeRa.SlmDisplay.Frame { Card=card, Bounds=new System.Windows.Rect(ChartPanel.X/dx,ChartPanel.Y/dy,ChartPanel.W/dx,ChartPanel.H/dy), Trades=projections.ToArray(), Links=TradeLinks, ToggleLinks=()=>{ TradeLinks=!TradeLinks; if (PersistTradeLinks!=null) PersistTradeLinks(TradeLinks); else SaveStandaloneLinks(); ForceRefresh(); }, Review=ReviewChart, Details=PanelDetails, ToggleReview=null, ToggleDetails=null, LabelSize=ChartLabelSize };
+        TeldeRa.SlmDisplay.Frame frame=new TeldeRa.SlmDisplay.Frame { Card=card, Bounds=new System.Windows.Rect(ChartPanel.X/dx,ChartPanel.Y/dy,ChartPanel.W/dx,ChartPanel.H/dy), Trades=projections.ToArray(), Links=TradeLinks, ToggleLinks=()=>{ TradeLinks=!TradeLinks; if (PersistTradeLinks!=null) PersistTradeLinks(TradeLinks); else SaveStandaloneLinks(); ForceRefresh(); }, Review=ReviewChart, Details=PanelDetails, ToggleReview=()=>ChangeView(true), ToggleDetails=()=>ChangeView(false), LabelSize=ChartLabelSize };
         frame.LastBarX=control.GetXByBarIndex(ChartBars,Math.Max(0,ChartBars.ToIndex))/dx;
         var labels=new List<TeldeRa.SlmDisplay.RailLabel>();
         // The key is the price rounded to tick size, formatted with "R" under invariant culture,
@@ -139,8 +139,8 @@ public string RetestKind="", Checklist="", CheckWhy="";
         // given; otherwise zone tags rank 0, supply/demand tags 2 and the rest 1.
         foreach(DrawingRecord d in labelSnapshot) labels.Add(new TeldeRa.SlmDisplay.RailLabel{Key=Instrument.MasterInstrument.RoundToTickSize(d.Price).ToString("R",System.Globalization.CultureInfo.InvariantCulture),Text=d.Text,PriceText=Px(d.Price),Y=scale.GetYByValue(d.Price)/dy,X=control.GetXByBarIndex(ChartBars,d.Bar)/dx,Color=d.Color,Priority=d.Priority<1?d.Priority:(d.Tag.StartsWith("GALDALIN_Z")?0:(d.Tag.StartsWith("GALDALIN_SD")?2:1))});
         frame.Labels=labels.ToArray();
-        // The hint list stays empty, so the frame carries no hints.
-        List<TeldeRa.SlmDisplay.Hint> frameHints=new List<TeldeRa.SlmDisplay.Hint>(); frame.Hints=frameHints.ToArray();
+        // Each zone hint becomes a 16-wide hover box centred on its bar and price.
+        List<TeldeRa.SlmDisplay.Hint> frameHints=new List<TeldeRa.SlmDisplay.Hint>(); foreach(ZoneHint z in zoneHints) frameHints.Add(new TeldeRa.SlmDisplay.Hint{Bounds=new System.Windows.Rect(control.GetXByBarIndex(ChartBars,z.Bar)/dx-8,scale.GetYByValue(z.Price)/dy-8,16,16),Text=z.Text}); frame.Hints=frameHints.ToArray();
         // Only one dispatcher callback is pending at a time; later renders before it runs are
         // skipped, and the callback presents the frame captured when it was queued.
         if (displayQueued) return; displayQueued=true;
