@@ -1,7 +1,3 @@
-#region Using declarations
-using System;
-#endregion
-
 // The indicator's option lists sit in the global namespace, where the platform looks for them.
 public enum GaldalinSlmSameBar { Stop, Target, M1 }
 
