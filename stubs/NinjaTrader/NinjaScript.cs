@@ -165,12 +165,12 @@ namespace NinjaTrader.NinjaScript
         public ISeries<double>[] Lows { get; private set; }
         public ISeries<double>[] Closes { get; private set; }
 
-        // Chart members: a replay has no chart, so they stay unset.
+        // Chart members: a replay has no chart, so they stay unset and there is no overlay collection.
         public bool IsInHitTest { get; set; }
         public SharpDX.Direct2D1.RenderTarget RenderTarget { get; set; }
         public ChartPanel ChartPanel { get; set; }
         public ChartBars ChartBars { get; set; }
-        public Collection<FrameworkElement> UserControlCollection { get; set; }
+        public Collection<FrameworkElement> UserControlCollection { get { return null; } }
 
         protected internal virtual void OnStateChange()
         {
