@@ -20,19 +20,17 @@ namespace NinjaTrader.NinjaScript.Indicators
     }
 
     /// <summary>
-    /// Average true range: the first bar's high - low, then the running average of true range over
-    /// min(bars so far, period).
+    /// Values computed once per bar of the input, up to its current bar; [barsAgo] follows the
+    /// input's current bar.
     /// </summary>
-    public class ATR : ISeries<double>
+    public abstract class ComputedSeries : ISeries<double>
     {
-        private readonly Bars input;
-        private readonly int period;
-        private readonly List<double> values = new List<double>();
+        private readonly ISeries<double> input;
+        protected readonly List<double> Values = new List<double>();
 
-        public ATR(Bars input, int period)
+        protected ComputedSeries(ISeries<double> input)
         {
             this.input = input;
-            this.period = period;
         }
 
         public int CurrentBar
@@ -44,57 +42,58 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             get
             {
-                while (values.Count <= input.CurrentBar)
-                {
-                    int i = values.Count;
-                    double high = input.GetHigh(i), low = input.GetLow(i);
-                    if (i == 0)
-                    {
-                        values.Add(high - low);
-                        continue;
-                    }
-                    double prevClose = input.GetClose(i - 1);
-                    double trueRange = Math.Max(high, prevClose) - Math.Min(low, prevClose);
-                    int n = Math.Min(i + 1, period);
-                    values.Add((values[i - 1] * (n - 1) + trueRange) / n);
-                }
-                return values[input.CurrentBar - barsAgo];
+                while (Values.Count <= input.CurrentBar)
+                    Values.Add(Compute(Values.Count, input));
+                return Values[input.CurrentBar - barsAgo];
             }
+        }
+
+        protected abstract double Compute(int index, ISeries<double> input);
+    }
+
+    /// <summary>
+    /// Average true range: the first bar's high - low, then the running average of true range over
+    /// min(bars so far, period).
+    /// </summary>
+    public class ATR : ComputedSeries
+    {
+        private readonly Bars bars;
+        private readonly int period;
+
+        public ATR(Bars input, int period) : base(input)
+        {
+            bars = input;
+            this.period = period;
+        }
+
+        protected override double Compute(int i, ISeries<double> input)
+        {
+            double high = bars.GetHigh(i), low = bars.GetLow(i);
+            if (i == 0)
+                return high - low;
+            double prevClose = bars.GetClose(i - 1);
+            double trueRange = Math.Max(high, prevClose) - Math.Min(low, prevClose);
+            int n = Math.Min(i + 1, period);
+            return (Values[i - 1] * (n - 1) + trueRange) / n;
         }
     }
 
     /// <summary>
     /// Exponential moving average seeded with the first input, then k = 2 / (period + 1).
     /// </summary>
-    public class EMA : ISeries<double>
+    public class EMA : ComputedSeries
     {
-        private readonly ISeries<double> input;
         private readonly double k;
-        private readonly List<double> values = new List<double>();
 
-        public EMA(ISeries<double> input, int period)
+        public EMA(ISeries<double> input, int period) : base(input)
         {
-            this.input = input;
             k = 2d / (period + 1);
         }
 
-        public int CurrentBar
+        protected override double Compute(int i, ISeries<double> input)
         {
-            get { return input.CurrentBar; }
-        }
-
-        public double this[int barsAgo]
-        {
-            get
-            {
-                while (values.Count <= input.CurrentBar)
-                {
-                    int i = values.Count;
-                    double x = input[input.CurrentBar - i];
-                    values.Add(i == 0 ? x : values[i - 1] + k * (x - values[i - 1]));
-                }
-                return values[input.CurrentBar - barsAgo];
-            }
+            double x = input[input.CurrentBar - i];
+            return i == 0 ? x : Values[i - 1] + k * (x - Values[i - 1]);
         }
     }
 }
