@@ -1,6 +1,6 @@
-// Stand-in for the NinjaTrader 8 platform: the host's part of a historical run. It walks a script
-// through its states and calls OnBarUpdate on every bar of every series it asked for, all built
-// from one series of 1-minute bars.
+// Stand-in for the NinjaTrader 8 platform: the host's part of a run. It walks a script through its
+// states and calls OnBarUpdate on every bar of every series it asked for, all built from one series
+// of 1-minute bars: history first, then the bars from a given time on as live ones.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,9 +13,10 @@ namespace NinjaTrader.NinjaScript
     {
         /// <summary>
         /// The user's settings are applied after SetDefaults, as the platform applies its
-        /// property grid.
+        /// property grid. Bars whose time is at or after liveFrom arrive in State.Realtime;
+        /// DateTime.MaxValue keeps the whole run historical.
         /// </summary>
-        public static void Run<T>(T script, Instrument instrument, int primaryMinutes, Bars minuteBars, Action<T> settings) where T : NinjaScriptBase
+        public static void Run<T>(T script, Instrument instrument, int primaryMinutes, Bars minuteBars, DateTime liveFrom, Action<T> settings) where T : NinjaScriptBase
         {
             Change(script, State.SetDefaults);
             settings(script);
@@ -32,6 +33,8 @@ namespace NinjaTrader.NinjaScript
                 .OrderBy(s => script.BarsArray[s.Key].GetTime(s.Value)).ThenBy(s => s.Key);
             foreach (KeyValuePair<int, int> step in steps)
             {
+                if (script.State == State.Historical && script.BarsArray[step.Key].GetTime(step.Value) >= liveFrom)
+                    Change(script, State.Realtime);
                 script.BarsArray[step.Key].CurrentBar = step.Value;
                 script.CurrentBars[step.Key] = step.Value;
                 script.BarsInProgress = step.Key;
