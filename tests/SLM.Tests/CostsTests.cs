@@ -15,28 +15,15 @@ namespace SLM.Tests
             Assert.Equal("gross; costs unavailable", basis);
         }
 
-        [Fact]
-        public void ReportedNetIsReturnedAsItIs()
+        [Theory]
+        [InlineData(95.01, 95.01, "net (platform commission included)")]
+        [InlineData(100.01, 95.01, "net (platform commission deducted once)")]
+        [InlineData(97, 100, "gross; cost reconciliation unavailable")]
+        public void ReportedFigureIsReconciledWithTheCommission(double reported, double expected, string expectedBasis)
         {
             string basis;
-            Assert.Equal(95.01, Costs.Reconcile(100, 95.01, 5, 2, out basis));
-            Assert.Equal("net (platform commission included)", basis);
-        }
-
-        [Fact]
-        public void ReportedGrossHasCommissionDeductedOnce()
-        {
-            string basis;
-            Assert.Equal(95.01, Costs.Reconcile(100, 100.01, 5, 2, out basis), 9);
-            Assert.Equal("net (platform commission deducted once)", basis);
-        }
-
-        [Fact]
-        public void AnyOtherReportedFigureGivesGross()
-        {
-            string basis;
-            Assert.Equal(100, Costs.Reconcile(100, 97, 5, 2, out basis));
-            Assert.Equal("gross; cost reconciliation unavailable", basis);
+            Assert.Equal(expected, Costs.Reconcile(100, reported, 5, 2, out basis), 9);
+            Assert.Equal(expectedBasis, basis);
         }
     }
 }
