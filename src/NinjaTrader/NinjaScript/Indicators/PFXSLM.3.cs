@@ -396,9 +396,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 			for (int i = setups.Count - 1; i >= 0; i--)
 			{
 				Setup s = setups[i];
-				// The tag state from before this bar decides readiness. A setup tagged on an
-				// earlier bar is ready on any touch of the mid; one still untagged also needs a
-				// close back past the mid on the tagging bar.
+				// The entry mode decides readiness. With FirstTouch a setup is ready on any touch
+				// of the mid after the ChoCH; otherwise it must be tagged, on this bar or earlier,
+				// and close back past the mid.
 				bool prevTag = s.Touch;
 				bool kill = false;
 				string killWhy = "";

@@ -405,7 +405,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // always '.' and cannot clash with the comma delimiter. A NaN gap or exit price is
                 // written as an empty field.
                 LedgerAppend(ledgerPath,
-                    g.Time.ToString("yyyy.MM.dd HH:mm") + "," + (g.Dir == 1 ? "BUY" : "SELL") + "," + g.Entry.ToString(c)
+                    g.Time.ToString("yyyy.MM.dd HH:mm", c) + "," + (g.Dir == 1 ? "BUY" : "SELL") + "," + g.Entry.ToString(c)
                     + "," + g.Sl.ToString(c) + "," + g.Tp.ToString(c) + "," + g.R.ToString("0.0000", c) + ","
                     + g.Outcome + "," + (g.DoneBar - g.Bar).ToString(c) + "," + g.MfeR.ToString("0.0000", c) + ","
                     + g.MaeR.ToString("0.0000", c) + "," + (double.IsNaN(g.GapAtr) ? "" : g.GapAtr.ToString("0.0000", c))

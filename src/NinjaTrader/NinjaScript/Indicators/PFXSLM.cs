@@ -562,7 +562,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             return string.Join(",", new string[]
             {
                 "7", auditRunId, ModelTag(), nowT.ToString("yyyy.MM.dd HH:mm", inv), nowBar.ToString(inv),
-                Rt ? "1" : "0", setupId.ToString(inv), sigId, ev, reason, dir == 1 ? "BUY" : "SELL"
+                Rt ? "1" : "0", setupId.ToString(inv), sigId, ev, reason, dir == 1 ? "BUY" : dir == -1 ? "SELL" : ""
             });
         }
 
