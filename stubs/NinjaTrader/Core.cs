@@ -34,7 +34,7 @@ namespace NinjaTrader.Core
 namespace NinjaTrader.Core.FloatingPoint
 {
     /// <summary>
-    /// PFXSLM.3.cs and PFXSLM.9.cs import this namespace and call nothing of it.
+    /// PFXSLM.BarUpdate.cs and PFXSLM.StateAndDisplay.cs import this namespace and call nothing of it.
     /// </summary>
     public static class FloatingPointExtensions
     {
