@@ -21,7 +21,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 {
     public partial class PFXSLM : Indicator
     {
-        #region SECTION 5 - SWEEP CONTEXT LOOKBACK
+        #region SWEEP CONTEXT LOOKBACK
         private void SweepContext(int dir, int chochBar, int gapBar, out string seq, out int toChoch, out int cnt)
         {
             // These are the values left when no sweep qualifies: "None", int.MinValue and -1.
@@ -48,7 +48,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
         #endregion
 
-        #region SECTION 11 - SESSION MACHINE
+        #region SESSION MACHINE
         /// <summary>
         /// Handles windows that wrap past midnight. With Start 1080 and End 60, minutes 1100 and 30
         /// are inside and 600 is not. End is exclusive.
@@ -221,7 +221,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
         #endregion
 
-        #region SECTION 12 - CONTEXT LAYERS
+        #region CONTEXT LAYERS
         private double TrAt(int i) { return Math.Max(High[i], Close[i + 1]) - Math.Min(Low[i], Close[i + 1]); }
 
         private string Regime(out double er, out double vr)
@@ -270,7 +270,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
         #endregion
 
-        #region SECTION 13 - CHECKLIST AND SHADOW
+        #region CHECKLIST AND SHADOW
         private static string Mark(int v) { return v > 0 ? "1" : v < 0 ? "0" : "na"; }
 
         private void Checklist(Sig g, Setup s, double a)

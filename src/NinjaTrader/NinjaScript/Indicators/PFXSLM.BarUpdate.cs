@@ -61,7 +61,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			double maxGapPx = FvgMaxAtr <= 0 ? 1e18 : atrNow * FvgMaxAtr;
 			Func<double, bool> gapSizeOk = sz => sz > minGapPx && sz <= maxGapPx;
 
-			# region step1_clock - NY clock, flat window, structure pivots, bias and levels
+			# region NY clock, flat window, structure pivots, bias and levels
 			DateTime barNy, barNyPrev;
 			int d, d0, flatMin;
 			DateTime curFlat;
@@ -153,7 +153,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			}
 
 			# endregion
-			# region step2_levels - liquidity pools, sweeps, breaks and strong/weak structure
+			# region liquidity pools, sweeps, breaks and strong/weak structure
 			// pool MERGE: a fresh swing equal to a pooled level joins it
 			double eqTol = atrNow * SweepEqTol;
 			// Merging runs before expiry and sweep checks, so a fresh equal swing raises a pool's
@@ -287,7 +287,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			}
 
 			# endregion
-			# region step3_truth - setups, triggers, outcomes and drawing
+			# region setups, triggers, outcomes and drawing
 			// ---- ChoCH = the FVG source: hunt backward for the newest qualifying gap ----
 			if (RequireChoch && chochBullRaw && SigStructLiq)
 			{

@@ -18,7 +18,6 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// </summary>
         private double Tick { get { return TickSize > 0 ? TickSize : 0.01; } }
 
-        // ---- method ----
         private bool PivotHighAt(int n)
         {
             // A pivot needs 2n+1 bars and must be strictly higher than every other bar. Ties

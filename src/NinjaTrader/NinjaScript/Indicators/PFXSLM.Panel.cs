@@ -27,7 +27,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             foreach (var tg in klTags) { Kill(tg); Kill(tg + "t"); }
             klTags.Clear();
 
-            // D59: merge levels sitting on the same tick (e.g. Midnight == NY08:30) into one line
+            // Merge levels sitting on the same tick (e.g. Midnight == NY08:30) into one line
             // labelled with all their names - stacked text was the old unreadable behaviour
             var ks = new List<KeyLvl>();
             // Before the day or week start bar is known, draw from a fixed lookback instead.
@@ -156,7 +156,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 R.Add(Kv(s.Dir == 1 ? "Long" : "Short", Px(s.Mid) + "   " + (Math.Abs(Close[0] - s.Mid) / A).ToString("0.0#") + " ATR away", DirTone(s.Dir)));
                 R.Add(Kv("Age", (CurrentBar - s.ArmBar) + " / " + SetupExpiry + " bars", 1));
                 if (s.HeldBy != "") R.Add(Kv("Held", HeldWord(s.HeldBy), 5));
-                // D33: distance from the actual fill (Entry) to actual TP, classified as one value
+                // Distance from the actual fill (Entry) to actual TP, classified as one value
                 {
                     // The stop is the far edge of the zone, and the target is TpRunR stop-widths
                     // beyond the mid. With Mid 100, Bot 98 and TpRunR 2, a long gets m0 = 2 and
@@ -192,7 +192,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     R.Add(Kv("Now", Signed(live) + "   " + (CurrentBar - S3.Bar) + " bars", live > 0 ? 4 : live < 0 ? 5 : 1));
                     R.Add(Kv("Stop", Px(bePromoted ? S3.Entry : S3.Sl) + (bePromoted ? "   BE" : ""), bePromoted ? 4 : 0));
                     if (S3.Grade != "") R.Add(Det(Kv("Grade", S3.Grade + "   bias " + (S3.GateReady ? (S3.GradeWhy.Contains("bias=1") ? "✓" : "✗") : "n/a") + "  legacy timing " + (S3.GradeWhy.Contains("timing=1") ? "✓" : "✗") + (double.IsNaN(S3.ExtR) ? "" : "  ext " + (S3.ExtR >= 0 ? "+" : "") + S3.ExtR.ToString("0.00") + "R"), 0), 1));
-                    // D30d: P16's own components and defects, for a live signal as much as a frozen replay
+                    // The checklist's own components and defects, for a live signal as much as a frozen replay
                     if (S3.Checklist != "") { R.Add(Det(Kv("Check", S3.Checklist, 7), 1)); R.Add(Note(CheckWords(S3.CheckWhy))); }
                     if (S3.Obstacles >= 0 || S3.RoomKind != "") R.Add(Det(Kv("Room", RoomWords(S3.RoomR, S3.RoomKind, S3.Obstacles).Substring(6)), 1));
                 }
@@ -206,7 +206,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 int ww = 0, ll = 0, ex = 0; double tr = 0; foreach (var w in sigs) if (w.Done) { if (w.Outcome == "TP") ww++; else if (w.Outcome == "SL") ll++; else ex++; tr += w.R; }
                 int nn = ww + ll + ex; if (nn == 0) R.Add(Note("No finished signals yet (last " + SignalKeep + ")"));
                 else R.Add(new PRow { K = 5, L = Signed(tr), T = tr > 0 ? 4 : tr < 0 ? 5 : 1, V = "last " + nn + "   " + ww + "W  " + ll + "L" + (ex > 0 ? "  " + ex + "X" : "") + "   win " + (ww + ll > 0 ? (100.0 * ww / (ww + ll)).ToString("0") : "–") + "%" });
-                // filter status (D30): why nothing shows up
+                // Filter status: why nothing shows up
                 var held = new List<string>();
                 // Ended(g) counts the setups that closed for each reason. Only reasons with a
                 // nonzero count are listed.
@@ -220,7 +220,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (nExp + nKill > 0) R.Add(Det(Kv("Lapsed", (nExp > 0 ? "expired " + nExp : "") + (nExp > 0 && nKill > 0 ? "  ·  " : "") + (nKill > 0 ? "gap failed " + nKill : ""), 1), 2));
                     if (lastRefusal != "") R.Add(Det(Kv("Last", HeldWord(lastRefusal) + "  ·  " + (CurrentBar - lastRefusalBar) + " bars ago", 1), 2));
                 }
-                // D60 sizer
                 if (RiskPct > 0 && AccountSize > 0)
                 {
                     // The risk budget is in account currency. For example, 50000 at 1% gives 500.
@@ -246,7 +245,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private static List<PRow> FitRows(List<PRow> rows, Func<PRow, float> rowH, float hMax, float fixedH)
         {
-            // D54: never clip by panel height. Shed detail rows (Pri 2 first, then 1) until
+            // Never clip by panel height. Shed detail rows (Pri 2 first, then 1) until
             // the whole block fits, then leave one explicit 'expand' row at the end.
             rows = new List<PRow>(rows);
             Func<float> totalH = () => { float h = fixedH; foreach (var r in rows) h += rowH(r); return h; };
