@@ -32,8 +32,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 SweepRec s = sweeps[k];
                 // Only sweeps on the side opposite the signal count, and only those no later than
-                // the current bar and at most 30 bars before the ChoCH bar.
-                if (s.Side != -dir || s.Bar > CurrentBar || s.Bar < chochBar - 30) continue;
+                // the current bar and at most SweepLook bars before the ChoCH bar.
+                if (s.Side != -dir || s.Bar > CurrentBar || s.Bar < chochBar - SweepLook) continue;
                 List<KeyValuePair<int, string>> ev = new List<KeyValuePair<int, string>>
                     { new KeyValuePair<int, string>(s.Bar, "Sweep"), new KeyValuePair<int, string>(chochBar, "ChoCH"), new KeyValuePair<int, string>(gapBar, "Gap") };
                 // OrderBy is a stable sort, so events on the same bar keep the order Sweep, ChoCH,
@@ -230,10 +230,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             // TrAt reads Close[i + 1], so TrSlow true ranges need TrSlow + 1 bars.
             if (CurrentBar < TrSlow + 1) return "NA";
             double abs = 0;
-            for (int i = 0; i < 20; i++) abs += Math.Abs(Close[i] - Close[i + 1]);
+            for (int i = 0; i < ErLen; i++) abs += Math.Abs(Close[i] - Close[i + 1]);
             // Efficiency ratio is net move divided by summed moves, in 0..1. A flat series with no
             // movement gives 0, which counts as Range.
-            er = abs > 0 ? Math.Abs(Close[0] - Close[20]) / abs : 0;
+            er = abs > 0 ? Math.Abs(Close[0] - Close[ErLen]) / abs : 0;
             double fast = 0, slow = 0;
             for (int i = 0; i < TrSlow; i++)
             {
@@ -279,13 +279,13 @@ namespace NinjaTrader.NinjaScript.Indicators
             // of the score.
             int f1 = g.GateReady ? (g.GateBias == g.Dir ? 1 : -1) : 0;
             // Displacement passes when the zone is at least one ATR tall.
-            int f2 = a > 0 ? ((s.Top - s.Bot) / a >= 1.0 ? 1 : -1) : 0;
+            int f2 = a > 0 ? ((s.Top - s.Bot) / a >= CheckDispAtr ? 1 : -1) : 0;
             int f3 = g.ZoneTested ? -1 : 1;
-            int f4 = Math.Abs(g.GapTimingBars) <= 5 ? 1 : -1;
+            int f4 = Math.Abs(g.GapTimingBars) <= CheckTimingBars ? 1 : -1;
             // No obstacle data, unknown room or ClearPartial is not applicable. Otherwise room
             // passes when clear or when it gives at least 1R.
             int f5 = g.Obstacles < 0 || g.RoomKind == "NA" || g.RoomKind == "ClearPartial" ? 0
-                : g.RoomKind == "Clear" ? 1 : g.RoomR >= 1.0 ? 1 : -1;
+                : g.RoomKind == "Clear" ? 1 : g.RoomR >= CheckRoomR ? 1 : -1;
             int[] fs = { f1, f2, f3, f4, f5 };
             int pass = 0, scored = 0, na = 0;
             foreach (int f in fs) { if (f == 0) { na++; continue; } scored++; if (f > 0) pass++; }
@@ -321,8 +321,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 bool reclaim = f.Dir == 1 ? Close[0] > f.Bot : Close[0] < f.Top;
                 int bars = CurrentBar - f.From;
                 // Resolves as Reclaim when the close crosses back past the zone edge. Otherwise it
-                // resolves as Acceptance after 10 bars.
-                if (!(reclaim || bars >= 10)) continue;
+                // resolves as Acceptance after FollowBars bars.
+                if (!(reclaim || bars >= FollowBars)) continue;
                 if (EventsEligible())
                     Enqueue(NamedRow("FollowUp", reclaim ? "Reclaim" : "Acceptance", f.SetupId, "", f.Dir,
                         new Dictionary<string, string> { { "FollowSource", f.Source }, { "FollowBars", bars.ToString(CultureInfo.InvariantCulture) } }));
@@ -344,7 +344,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             };
             shadows.Add(g);
             // Evictions are counted whether or not the censored event row was written.
-            while (shadows.Count > 200)
+            while (shadows.Count > ShadowMax)
             {
                 if (Event("Censored", "Evicted", null, shadows[0], atr[0])) evCensored++;
                 evEvicted++;

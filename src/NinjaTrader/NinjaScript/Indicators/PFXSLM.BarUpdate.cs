@@ -372,8 +372,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 						DrawRect(z.Tag, z.ObBar, z.Top, CurrentBar + 3, z.Bot, Fade(bb, 55), bb, 10);
 						DrawTxt(z.Tag + "t", "Breaker", (SafeBar(z.ObBar) + CurrentBar + 3) / 2, (z.Top + z.Bot) / 2, Fade(bb, 20), fontSmall, TextAlignment.Center);
 						breakers.Add(z);
-						// At most 20 breakers are kept, and the oldest is dropped first.
-						while (breakers.Count > 20) { KillZone(breakers[0].Tag); breakers.RemoveAt(0); }
+						// At most SdMax breakers are kept, and the oldest is dropped first.
+						while (breakers.Count > SdMax) { KillZone(breakers[0].Tag); breakers.RemoveAt(0); }
 					}
 					else KillZone(z.Tag);
 					sd.RemoveAt(i);
@@ -381,7 +381,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			}
 			for (int i = breakers.Count - 1; i >= 0; i--)    // surviving breakers -> dashed live box
 			{
-				if (CurrentBar - breakers[i].BrBar > 60) { KillZone(breakers[i].Tag); breakers.RemoveAt(i); continue; }
+				if (CurrentBar - breakers[i].BrBar > FlippedKeep) { KillZone(breakers[i].Tag); breakers.RemoveAt(i); continue; }
 				SdZone bk = breakers[i];
 				Brush bz = bk.Dir == 1 ? CBearZone : CBull;
 				DrawTxt(bk.Tag + "t", "Breaker", (SafeBar(bk.ObBar) + CurrentBar + 3) / 2, (bk.Top + bk.Bot) / 2, Fade(bz, 20), fontSmall, TextAlignment.Center);
@@ -541,7 +541,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 									ns.VwapDist = px.VwapDist; ns.ChochVwapDist = px.ChochVwapDist;
 									ns.Checklist = px.Checklist; ns.CheckWhy = px.CheckWhy;
 									inspectLog.Add(ns);
-									while (inspectLog.Count > 200) inspectLog.RemoveAt(0);
+									while (inspectLog.Count > InspectKeep) inspectLog.RemoveAt(0);
 								}
 								Event("Triggered", "Triggered", s, ns, atrNow);
 								PublishSig(s.Dir, ePx, sl, tPx, s.Push, ns.Seq);
@@ -589,14 +589,14 @@ namespace NinjaTrader.NinjaScript.Indicators
 					if (z.EndReason == "") z.EndTime = Time[0];
 					if (z.EndReason == "") z.EndReason = z.Tested ? "tested / spent" : "invalidated";
 					spent.Add(z);
-					while (spent.Count > 20) { KillZone(spent[0].Tag); spent.RemoveAt(0); }
+					while (spent.Count > SpentKeep) { KillZone(spent[0].Tag); spent.RemoveAt(0); }
 				}
 				else KillZone(z.Tag);
 			}
 			if (ShowZones) foreach (EZone g in spent) DrawEZone(g, g.Right, 16);
 			DrawBreakMarker();
 
-			while (traded.Count > 20) { KillZone(traded[0].Tag); Kill(traded[0].Tag + "c"); traded.RemoveAt(0); }
+			while (traded.Count > TradedKeep) { KillZone(traded[0].Tag); Kill(traded[0].Tag + "c"); traded.RemoveAt(0); }
 			Declutter();
 			if (UseFlat && eodFire)
 				Notify("GALDALIN_FLAT", "GALDALIN EOD FLAT " + Instrument.MasterInstrument.Name + " " + BarsPeriod.Value + "m  close everything, no new trades until tomorrow");
@@ -606,9 +606,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 			foreach (Sig g in sigs)
 			{
 				if (g.Done) continue;
-				// After 60 bars the level drawings are removed, but the outcome is still tracked
+				// After LvlStale bars the level drawings are removed, but the outcome is still tracked
 				// until StepSig resolves it.
-				if (!g.Retired && CurrentBar - g.Bar > 60)                         // go gray after ~60 bars
+				if (!g.Retired && CurrentBar - g.Bar > LvlStale)                         // go gray after LvlStale bars
 				{
 					g.Retired = true;
 					foreach (string sfx in new[] { "E", "Et", "S", "St", "T", "Tt" })

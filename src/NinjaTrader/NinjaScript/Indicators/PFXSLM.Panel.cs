@@ -78,12 +78,12 @@ namespace NinjaTrader.NinjaScript.Indicators
             foreach (var tg in shelfTags) { Kill(tg); Kill(tg + "t"); }
             shelfTags.Clear();
             int placed = 0;
-            // Both pools share a cap of 30 shelves, and lows are placed first, so highs are the
+            // Both pools share a cap of ShelfMax shelves, and lows are placed first, so highs are the
             // ones dropped at the cap. Numbering runs across both pools so tags never collide.
             foreach (var p in lowPool)
-                if (p.Cnt >= ShelfMinCnt && placed < 30) { DrawShelf(p, CBull, ++placed); }
+                if (p.Cnt >= ShelfMinCnt && placed < ShelfMax) { DrawShelf(p, CBull, ++placed); }
             foreach (var p in hiPool)
-                if (p.Cnt >= ShelfMinCnt && placed < 30) { DrawShelf(p, CBearZone, ++placed); }
+                if (p.Cnt >= ShelfMinCnt && placed < ShelfMax) { DrawShelf(p, CBearZone, ++placed); }
         }
 
         private void DrawShelf(Pool p, Brush c, int n)
@@ -176,7 +176,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             open.Reverse();
             // Only the first signal gets full detail, the next two get one line each, and any
             // others are counted in a summary row.
-            for (int i = 0; i < open.Count && i < 3; i++)
+            for (int i = 0; i < open.Count && i < LiveShown; i++)
             {
                 var S3 = open[i]; any = true;
                 // Open profit is measured in R, that is, in multiples of the entry-to-stop
@@ -197,7 +197,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (S3.Obstacles >= 0 || S3.RoomKind != "") R.Add(Det(Kv("Room", RoomWords(S3.RoomR, S3.RoomKind, S3.Obstacles).Substring(6)), 1));
                 }
             }
-            if (open.Count > 3) R.Add(Kv("", "+" + (open.Count - 3) + " more open signal(s)", 1));
+            if (open.Count > LiveShown) R.Add(Kv("", "+" + (open.Count - LiveShown) + " more open signal(s)", 1));
             if (!any) R.Add(Note("No open signal"));
             R.Add(Sec("RESULTS"));
             {

@@ -351,17 +351,17 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private void FlushLedgerFinal()
         {
-            for (int i = 0; i < 10 && ledgerQ.Count > 0; i++)
+            for (int i = 0; i < LedgerMaxTries && ledgerQ.Count > 0; i++)
             {
                 var g = ledgerQ[0];
-                // Resetting i after a success means the loop stops only after 10 failures in a
-                // row, not 10 in total.
+                // Resetting i after a success means the loop stops only after LedgerMaxTries failures
+                // in a row, not in total.
                 if (TryWriteRow(g)) { ledgerQ.RemoveAt(0); i = -1; }
             }
         }
 
         /// <summary>Drains the ledger queue in signal order. A failed write is retried after a growing
-        /// number of bars and given up after 10 tries.</summary>
+        /// number of bars and given up after LedgerMaxTries tries.</summary>
         private void FlushLedger()
         {
             while (ledgerQ.Count > 0)
@@ -370,7 +370,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (g.LedgerNextBar > CurrentBar) break;
                 if (TryWriteRow(g)) { ledgerQ.RemoveAt(0); continue; }
                 g.LedgerTries++;
-                if (g.LedgerTries >= 10) { dLedgerGaveUp++; ledgerQ.RemoveAt(0); Print("GALDALIN SLM ledger: gave up on signal " + g.Seq + " after " + 10 + " failed writes - it is NOT in " + Path.GetFileName(ledgerPath ?? "")); continue; }
+                if (g.LedgerTries >= LedgerMaxTries) { dLedgerGaveUp++; ledgerQ.RemoveAt(0); Print("GALDALIN SLM ledger: gave up on signal " + g.Seq + " after " + LedgerMaxTries + " failed writes - it is NOT in " + Path.GetFileName(ledgerPath ?? "")); continue; }
                 // The backoff doubles after each failure: 2, 4, 8, 16, 32, then capped at 64 bars.
                 // A due signal at the head that fails blocks the later ones, which keeps the file
                 // in order.
@@ -437,9 +437,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                             + Path.GetFileName(backup) + " and started a new file. Nothing was deleted.");
                     }
                 }
-                // This header must stay identical to LedgerHeader. Otherwise every open would
-                // treat the file as foreign and move it aside.
-                if (!File.Exists(ledgerPath)) File.AppendAllText(ledgerPath, "SignalTime,Direction,EntryPrice,StopPrice,TargetPrice,R,Outcome,BarsInTrade,MFE_R,MAE_R,FvgSizeAtr,StopMode,Engine,SignalId,RunId,Model,ExitPrice,Approx\r\n");
+                if (!File.Exists(ledgerPath)) File.AppendAllText(ledgerPath, LedgerHeader + "\r\n");
                 // This flag is set only after success, so a failed open is tried again on the next
                 // write.
                 ledgerReady = true;

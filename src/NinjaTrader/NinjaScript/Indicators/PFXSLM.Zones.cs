@@ -83,9 +83,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                 Tested = SdWasTested(obBar, dir, High[ob], Low[ob]) };
             z.Tag = "GALDALIN_SD" + (++sdSeq);
             sd.Add(z);
-            // Keeps at most 20 zones; the oldest is removed from the chart before it leaves the
+            // Keeps at most SdMax zones; the oldest is removed from the chart before it leaves the
             // list.
-            while (sd.Count > 20) { KillZone(sd[0].Tag); sd.RemoveAt(0); }
+            while (sd.Count > SdMax) { KillZone(sd[0].Tag); sd.RemoveAt(0); }
             DrawSd(z, false);
         }
 
@@ -116,7 +116,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (dir == 1 ? obBar == cSdUpBar : obBar == cSdDnBar) return;
             if (dir == 1) cSdUpBar = obBar; else cSdDnBar = obBar;
             cSd.Add(new SdZone { Top = High[ob], Bot = Low[ob], Dir = dir, ObBar = obBar, Born = CurrentBar });
-            while (cSd.Count > 20) cSd.RemoveAt(0);
+            while (cSd.Count > SdMax) cSd.RemoveAt(0);
         }
 
         // Context zones turn into breakers on a close through them.
@@ -134,12 +134,12 @@ namespace NinjaTrader.NinjaScript.Indicators
                     z.BrBar = CurrentBar;
                     cBrk.Add(z);
                     cSd.RemoveAt(i);
-                    while (cBrk.Count > 20) cBrk.RemoveAt(0);
+                    while (cBrk.Count > SdMax) cBrk.RemoveAt(0);
                 }
             }
-            // Breakers expire 60 bars after the break.
+            // Breakers expire FlippedKeep bars after the break.
             for (int i = cBrk.Count - 1; i >= 0; i--)
-                if (CurrentBar - cBrk[i].BrBar > 60) cBrk.RemoveAt(i);
+                if (CurrentBar - cBrk[i].BrBar > FlippedKeep) cBrk.RemoveAt(i);
         }
 
         private void DrawSd(SdZone z, bool hidden)
@@ -274,8 +274,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 EZone e = new EZone { Top = top, Bot = bot, Dir = dir, Left = gapBar - 1, Tested = firstGapTest >= 0 };
                 e.Tag = "GALDALIN_Z" + (++zoneSeq);
                 eZones.Add(e);
-                // Keeps at most 8 entry zones.
-                while (eZones.Count > 8) { KillZone(eZones[0].Tag); eZones.RemoveAt(0); }
+                // Keeps at most ZonesKeep entry zones.
+                while (eZones.Count > ZonesKeep) { KillZone(eZones[0].Tag); eZones.RemoveAt(0); }
                 DrawEZone(e, CurrentBar + 3);
                 zt = e.Tag;
                 // The zone caption uses the setup's id, which is setupSeq + 1 until the setup
@@ -290,8 +290,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 Id = ++setupSeq });
             Event("Armed", "", setups[setups.Count - 1], null, atr[0]);
             // Only one setup is live; an older one is ended as "Replaced".
-            int maxK = Math.Max(1, 1);
-            while (setups.Count > maxK) EndSetup(0, "Replaced");
+            while (setups.Count > MaxSetups) EndSetup(0, "Replaced");
         }
         private void EndSetup(int idx, string why, Sig snap = null)
         {
@@ -471,7 +470,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (sigDirS[0] == 0)
             {
                 sigDirS[0] = dir; sigEntryS[0] = e; sigStopS[0] = st; sigTargetS[0] = tp;
-                sigBosS[0] = bos; sigIdS[0] = id; sigEngS[0] = 0;
+                sigBosS[0] = bos; sigIdS[0] = id; sigEngS[0] = EngineId;
                 return;
             }
             if (n > 2)
@@ -480,7 +479,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 return;
             }
             sig2DirS[0] = dir; sig2EntryS[0] = e; sig2StopS[0] = st; sig2TargetS[0] = tp;
-            sig2BosS[0] = bos; sig2IdS[0] = id; sig2EngS[0] = 0;
+            sig2BosS[0] = bos; sig2IdS[0] = id; sig2EngS[0] = EngineId;
         }
 
         private void MarkSignal(bool isLong, string grade, string src)
