@@ -96,21 +96,21 @@ namespace NinjaTrader.NinjaScript.Indicators
             shelfTags.Add(tag);
         }
 
-        private static PRow Hd(string l, string v, int t) { return new PRow { K = 0, L = l, V = v, T = t }; }
-        private static PRow Sec(string l) { return new PRow { K = 1, L = l }; }
+        private static PRow Hd(string l, string v, int t) { return new PRow { K = PRowKind.Title, L = l, V = v, T = t }; }
+        private static PRow Sec(string l) { return new PRow { K = PRowKind.Divider, L = l }; }
         private static PRow Kv(string l, string v, int t = 0) { return new PRow { K = 2, L = l, V = v, T = t }; }
-        private static PRow Note(string l, int t = 1) { return new PRow { K = 4, L = l, T = t, Pri = 2 }; }
+        private static PRow Note(string l, int t = PTone.Muted) { return new PRow { K = PRowKind.Note, L = l, T = t, Pri = 2 }; }
         private static PRow Det(PRow r, int pri) { r.Pri = pri; return r; }
 
-        private static int DirTone(int d) { return d > 0 ? 2 : d < 0 ? 3 : 1; }
+        private static int DirTone(int d) { return d > 0 ? PTone.Up : d < 0 ? PTone.Dn : PTone.Muted; }
 
         private void DrawPanel(int b1, int b2, int b3, double A)
         {
             var R = new List<PRow>();
             string why; string hw = DataHealth(out why);
-            // The header tone follows data health: 4 when OK, 6 while warming, and 5 otherwise.
-            R.Add(Hd("GALDALIN SLM", "2.31  ·  " + Instrument.MasterInstrument.Name + " " + BarsPeriod.Value + "m", hw == "OK" ? 4 : hw == "WARMING" ? 6 : 5));
-            if (hw != "OK") { R.Add(Kv("Data", hw, hw == "WARMING" ? 6 : 5));
+            // The header tone follows data health: Good when OK, Warn while warming, and Bad otherwise.
+            R.Add(Hd("GALDALIN SLM", "2.31  ·  " + Instrument.MasterInstrument.Name + " " + BarsPeriod.Value + "m", hw == "OK" ? PTone.Good : hw == "WARMING" ? PTone.Warn : PTone.Bad));
+            if (hw != "OK") { R.Add(Kv("Data", hw, hw == "WARMING" ? PTone.Warn : PTone.Bad));
                 if (why != "") R.Add(Note(why)); }
             // ---- inspector only: freeze the panel on a closed signal for static audit capture ----
             if (InspectSignal > 0)
@@ -122,11 +122,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (iv == null) R.Add(Note("Not in memory - last 200 signals of this load"));
                 else
                 {
-                    R.Add(Kv("Time", iv.Time.ToString("yyyy-MM-dd HH:mm") + "  (frozen)", 1));
+                    R.Add(Kv("Time", iv.Time.ToString("yyyy-MM-dd HH:mm") + "  (frozen)", PTone.Muted));
                     R.Add(Kv(iv.Dir == 1 ? "Long" : "Short", Px(iv.Entry) + "  →  " + Px(iv.Tp), DirTone(iv.Dir)));
                     R.Add(Kv("Stop", Px(iv.Sl)));
                     R.Add(Kv("Grade", iv.Grade + "   " + iv.GradeWhy.Replace(";", "  ") + "  (" + iv.GapTimingBars + "b)"));
-                    R.Add(Kv("Check", iv.Checklist, 7));
+                    R.Add(Kv("Check", iv.Checklist, PTone.Accent));
                     R.Add(Note(CheckWords(iv.CheckWhy)));
                     R.Add(Kv("Risk", iv.RActTicks.ToString("0") + "t  (plan " + iv.RPlanTicks.ToString("0") + "t)" + (double.IsNaN(iv.ExtR) ? "" : "  ext " + (iv.ExtR >= 0 ? "+" : "") + iv.ExtR.ToString("0.00") + "R")));
                     // RoomWords output is shown without its first six characters, so this relies
@@ -137,14 +137,14 @@ namespace NinjaTrader.NinjaScript.Indicators
                     R.Add(Kv("Regime", iv.Regime + "  (ER " + F(iv.Er, "0.00") + ", vol " + F(iv.VolRatio, "0.00") + ")"));
                     R.Add(Kv("Retest", iv.RetestKind + "  " + iv.Contacts + " bar(s), " + F(iv.MaxPenPct, "0") + "%, " + F(iv.Speed, "0.00") + " ATR/b"));
                     R.Add(Kv("VWAP", "session " + F(iv.VwapDist, "+0.00;-0.00") + "   ChoCH " + F(iv.ChochVwapDist, "+0.00;-0.00") + " ATR"));
-                    R.Add(Kv("Result", iv.Done ? iv.Outcome + "  " + Signed(iv.R) : "open", iv.Done ? (iv.R > 0 ? 4 : iv.R < 0 ? 5 : 1) : 1));
+                    R.Add(Kv("Result", iv.Done ? iv.Outcome + "  " + Signed(iv.R) : "open", iv.Done ? (iv.R > 0 ? PTone.Good : iv.R < 0 ? PTone.Bad : PTone.Muted) : PTone.Muted));
                 }
                 R.Add(Note("Inspector on - live rows hidden. Set 'Inspect signal #' to 0 to return."));
                 // Return here so the frozen view replaces the live sections entirely.
                 panelRows = R; return;
             }
             R.Add(Sec("MARKET"));
-            if (ShowBias) R.Add(new PRow { K = 3, L = "Bias", P = new List<KeyValuePair<string, int>> {
+            if (ShowBias) R.Add(new PRow { K = PRowKind.Chips, L = "Bias", P = new List<KeyValuePair<string, int>> {
                 new KeyValuePair<string, int>(BiasTf1 + "m " + (b1 == 1 ? "▲" : b1 == -1 ? "▼" : "–"), DirTone(b1)),
                 new KeyValuePair<string, int>(BiasTf2 + "m " + (b2 == 1 ? "▲" : b2 == -1 ? "▼" : "–"), DirTone(b2)), new KeyValuePair<string, int>(BiasTf3 + "m " + (b3 == 1 ? "▲" : b3 == -1 ? "▼" : "–"), DirTone(b3)) } });
             R.Add(Kv("Structure", trendDir == 1 ? "Bullish" : trendDir == -1 ? "Bearish" : "–", DirTone(trendDir)));
@@ -152,10 +152,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (setups.Count > 0)
             {
                 Setup s = setups[setups.Count - 1];
-                R.Add(Kv("State", SetupIdentity(s) + " · " + SetupWait(s), 6));
+                R.Add(Kv("State", SetupIdentity(s) + " · " + SetupWait(s), PTone.Warn));
                 R.Add(Kv(s.Dir == 1 ? "Long" : "Short", Px(s.Mid) + "   " + (Math.Abs(Close[0] - s.Mid) / A).ToString("0.0#") + " ATR away", DirTone(s.Dir)));
-                R.Add(Kv("Age", (CurrentBar - s.ArmBar) + " / " + SetupExpiry + " bars", 1));
-                if (s.HeldBy != "") R.Add(Kv("Held", HeldWord(s.HeldBy), 5));
+                R.Add(Kv("Age", (CurrentBar - s.ArmBar) + " / " + SetupExpiry + " bars", PTone.Muted));
+                if (s.HeldBy != "") R.Add(Kv("Held", HeldWord(s.HeldBy), PTone.Bad));
                 // Distance from the actual fill (Entry) to actual TP, classified as one value
                 {
                     // The stop is the far edge of the zone, and the target is TpRunR stop-widths
@@ -164,10 +164,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                     double la = s.Dir == 1 ? s.Bot : s.Top, m0 = Math.Abs(s.Mid - la), tp0 = s.Dir == 1 ? s.Mid + TpRunR * m0 : s.Mid - TpRunR * m0;
                     string roomKind; int obstacles;
                     double room = RoomScan(s.Dir, s.Mid, m0, tp0, SeriesPrevHigh(S_DAY), SeriesPrevLow(S_DAY), SeriesPrevHigh(S_WEEK), SeriesPrevLow(S_WEEK), out roomKind, out obstacles);
-                    R.Add(Kv("Room", RoomWords(room, roomKind, obstacles).Substring(6), double.IsNaN(room) ? 4 : room >= 1 ? 0 : 6));
+                    R.Add(Kv("Room", RoomWords(room, roomKind, obstacles).Substring(6), double.IsNaN(room) ? PTone.Good : room >= 1 ? 0 : PTone.Warn));
                 }
             }
-            else if (huntState == 1) { R.Add(Kv("State", "ChoCH – waiting for gap", 6)); R.Add(Kv(huntDir == 1 ? "Long" : "Short", (CurrentBar - huntBar) + " / " + FvgWindow + " bars", DirTone(huntDir))); }
+            else if (huntState == 1) { R.Add(Kv("State", "ChoCH – waiting for gap", PTone.Warn)); R.Add(Kv(huntDir == 1 ? "Long" : "Short", (CurrentBar - huntBar) + " / " + FvgWindow + " bars", DirTone(huntDir))); }
             else R.Add(Note("No setup armed"));
             R.Add(Sec("LIVE"));
             bool any = false;
@@ -185,19 +185,19 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // Once break-even is on and the signal has reached stage 1, the stop is shown at
                 // entry.
                 bool bePromoted = RunBE && S3.Stage >= 1;
-                if (i > 0) R.Add(Det(Kv((S3.Dir > 0 ? "Long" : "Short") + " #" + S3.Seq, Px(S3.Entry) + " → " + Px(S3.Tp) + "   " + Signed(live) + (bePromoted ? "  BE" : ""), live > 0 ? 4 : live < 0 ? 5 : 1), 1));
+                if (i > 0) R.Add(Det(Kv((S3.Dir > 0 ? "Long" : "Short") + " #" + S3.Seq, Px(S3.Entry) + " → " + Px(S3.Tp) + "   " + Signed(live) + (bePromoted ? "  BE" : ""), live > 0 ? PTone.Good : live < 0 ? PTone.Bad : PTone.Muted), 1));
                 else
                 {
                     R.Add(Kv((S3.Dir > 0 ? "Long" : "Short") + " #" + S3.Seq, Px(S3.Entry) + "  →  " + Px(S3.Tp), DirTone(S3.Dir)));
-                    R.Add(Kv("Now", Signed(live) + "   " + (CurrentBar - S3.Bar) + " bars", live > 0 ? 4 : live < 0 ? 5 : 1));
-                    R.Add(Kv("Stop", Px(bePromoted ? S3.Entry : S3.Sl) + (bePromoted ? "   BE" : ""), bePromoted ? 4 : 0));
+                    R.Add(Kv("Now", Signed(live) + "   " + (CurrentBar - S3.Bar) + " bars", live > 0 ? PTone.Good : live < 0 ? PTone.Bad : PTone.Muted));
+                    R.Add(Kv("Stop", Px(bePromoted ? S3.Entry : S3.Sl) + (bePromoted ? "   BE" : ""), bePromoted ? PTone.Good : 0));
                     if (S3.Grade != "") R.Add(Det(Kv("Grade", S3.Grade + "   bias " + (S3.GateReady ? (S3.GradeWhy.Contains("bias=1") ? "✓" : "✗") : "n/a") + "  legacy timing " + (S3.GradeWhy.Contains("timing=1") ? "✓" : "✗") + (double.IsNaN(S3.ExtR) ? "" : "  ext " + (S3.ExtR >= 0 ? "+" : "") + S3.ExtR.ToString("0.00") + "R"), 0), 1));
                     // The checklist's own components and defects, for a live signal as much as a frozen replay
-                    if (S3.Checklist != "") { R.Add(Det(Kv("Check", S3.Checklist, 7), 1)); R.Add(Note(CheckWords(S3.CheckWhy))); }
+                    if (S3.Checklist != "") { R.Add(Det(Kv("Check", S3.Checklist, PTone.Accent), 1)); R.Add(Note(CheckWords(S3.CheckWhy))); }
                     if (S3.Obstacles >= 0 || S3.RoomKind != "") R.Add(Det(Kv("Room", RoomWords(S3.RoomR, S3.RoomKind, S3.Obstacles).Substring(6)), 1));
                 }
             }
-            if (open.Count > LiveShown) R.Add(Kv("", "+" + (open.Count - LiveShown) + " more open signal(s)", 1));
+            if (open.Count > LiveShown) R.Add(Kv("", "+" + (open.Count - LiveShown) + " more open signal(s)", PTone.Muted));
             if (!any) R.Add(Note("No open signal"));
             R.Add(Sec("RESULTS"));
             {
@@ -205,7 +205,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // are left out of the win rate.
                 int ww = 0, ll = 0, ex = 0; double tr = 0; foreach (var w in sigs) if (w.Done) { if (w.Outcome == "TP") ww++; else if (w.Outcome == "SL") ll++; else ex++; tr += w.R; }
                 int nn = ww + ll + ex; if (nn == 0) R.Add(Note("No finished signals yet (last " + SignalKeep + ")"));
-                else R.Add(new PRow { K = 5, L = Signed(tr), T = tr > 0 ? 4 : tr < 0 ? 5 : 1, V = "last " + nn + "   " + ww + "W  " + ll + "L" + (ex > 0 ? "  " + ex + "X" : "") + "   win " + (ww + ll > 0 ? (100.0 * ww / (ww + ll)).ToString("0") : "–") + "%" });
+                else R.Add(new PRow { K = PRowKind.Hero, L = Signed(tr), T = tr > 0 ? PTone.Good : tr < 0 ? PTone.Bad : PTone.Muted, V = "last " + nn + "   " + ww + "W  " + ll + "L" + (ex > 0 ? "  " + ex + "X" : "") + "   win " + (ww + ll > 0 ? (100.0 * ww / (ww + ll)).ToString("0") : "–") + "%" });
                 // Filter status: why nothing shows up
                 var held = new List<string>();
                 // Ended(g) counts the setups that closed for each reason. Only reasons with a
@@ -217,8 +217,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 {
                     R.Add(Sec("FILTERS"));
                     if (held.Count > 0) R.Add(Det(Kv("Refused", string.Join("  ·  ", held), 0), 2));
-                    if (nExp + nKill > 0) R.Add(Det(Kv("Lapsed", (nExp > 0 ? "expired " + nExp : "") + (nExp > 0 && nKill > 0 ? "  ·  " : "") + (nKill > 0 ? "gap failed " + nKill : ""), 1), 2));
-                    if (lastRefusal != "") R.Add(Det(Kv("Last", HeldWord(lastRefusal) + "  ·  " + (CurrentBar - lastRefusalBar) + " bars ago", 1), 2));
+                    if (nExp + nKill > 0) R.Add(Det(Kv("Lapsed", (nExp > 0 ? "expired " + nExp : "") + (nExp > 0 && nKill > 0 ? "  ·  " : "") + (nKill > 0 ? "gap failed " + nKill : ""), PTone.Muted), 2));
+                    if (lastRefusal != "") R.Add(Det(Kv("Last", HeldWord(lastRefusal) + "  ·  " + (CurrentBar - lastRefusalBar) + " bars ago", PTone.Muted), 2));
                 }
                 if (RiskPct > 0 && AccountSize > 0)
                 {
@@ -229,14 +229,14 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (setups.Count > 0)
                     {
                         Setup s = setups[setups.Count - 1];
-                        R.Add(Kv("Planned", SizeWords(budgetD, Math.Abs(s.Mid - (s.Dir == 1 ? s.Bot : s.Top)), pvD) + "  @ " + Px(s.Mid), 7));
+                        R.Add(Kv("Planned", SizeWords(budgetD, Math.Abs(s.Mid - (s.Dir == 1 ? s.Bot : s.Top)), pvD) + "  @ " + Px(s.Mid), PTone.Accent));
                         // The distance from the current close to the setup's stop. Zero or below
                         // means price is already at or past the stop, so no size is given.
                         double pN = s.Dir == 1 ? Close[0] - (s.Dir == 1 ? s.Bot : s.Top) : (s.Dir == 1 ? s.Bot : s.Top) - Close[0];
-                        R.Add(Kv("If now", pN > 0 ? SizeWords(budgetD, pN, pvD) + "  @ " + Px(Close[0]) : "n/a - price is through the stop", 1));
+                        R.Add(Kv("If now", pN > 0 ? SizeWords(budgetD, pN, pvD) + "  @ " + Px(Close[0]) : "n/a - price is through the stop", PTone.Muted));
                         anySize = true;
                     }
-                    foreach (var w in sigs) if (!w.Done) { R.Add(Kv("Live #" + w.Seq, SizeWords(budgetD, Math.Abs(w.Entry - w.Sl), pvD), 7)); anySize = true; }
+                    foreach (var w in sigs) if (!w.Done) { R.Add(Kv("Live #" + w.Seq, SizeWords(budgetD, Math.Abs(w.Entry - w.Sl), pvD), PTone.Accent)); anySize = true; }
                     if (!anySize) R.Add(Note("n/a - no armed setup or open signal"));
                 }
                 panelRows = R;
@@ -257,7 +257,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (rows[i].Pri >= pri) rows.RemoveAt(i);
             if (totalH() > hMax)
             {
-                var more = new PRow { K = 4, L = "⋯ clipped - enlarge the chart or lower Text size", T = 6 };
+                var more = new PRow { K = PRowKind.Note, L = "⋯ clipped - enlarge the chart or lower Text size", T = PTone.Warn };
                 while (rows.Count > 1 && totalH() + rowH(more) > hMax) rows.RemoveAt(rows.Count - 1);
                 rows.Add(more);
             }
