@@ -127,9 +127,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 			weekHi = SeriesPrevHigh(S_WEEK);
 			weekLo = SeriesPrevLow(S_WEEK);
 			// This is a day key from the bar-open date, so a bar closing exactly at midnight still
-			// belongs to the day it opened in. It relies on ChochVwapCap being larger than 366 to
+			// belongs to the day it opened in. The year is multiplied by 1000, more than 366, to
 			// keep keys unique.
-			int dayKey = barNyPrev.Year * ChochVwapCap + barNyPrev.DayOfYear;
+			int dayKey = barNyPrev.Year * 1000 + barNyPrev.DayOfYear;
 			if (dayKey != nyDatePrev)
 			{
 				nyDatePrev = dayKey;
@@ -142,10 +142,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 				got830 = true;
 				nyAmOpen = Open[0];
 			}
-			// The ISO-style week number is combined with the year; TrSlow must exceed 53 for keys
-			// to stay distinct. Around New Year a week can carry both years' keys and so reset
+			// The ISO-style week number is combined with the year times 100, more than 53, so keys
+			// stay distinct. Around New Year a week can carry both years' keys and so reset
 			// twice.
-			int weekKey = CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(barNyPrev, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday) + barNyPrev.Year * TrSlow;
+			int weekKey = CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(barNyPrev, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday) + barNyPrev.Year * 100;
 			if (weekKey != nyWeekPrev)
 			{
 				nyWeekPrev = weekKey;

@@ -31,7 +31,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // labelled with all their names - stacked text was the old unreadable behaviour
             var ks = new List<KeyLvl>();
             // Before the day or week start bar is known, draw from a fixed lookback instead.
-            int fromD = dayStartBar < 0 ? CurrentBar - TrSlow : dayStartBar;
+            int fromD = dayStartBar < 0 ? CurrentBar - 100 : dayStartBar;
             int fromW = wkStartBar < 0 ? CurrentBar - 300 : wkStartBar;
             Action<double, string, Brush, int> add = (px, txt, c, from) =>
             {

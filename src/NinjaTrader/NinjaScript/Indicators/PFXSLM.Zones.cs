@@ -542,8 +542,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             MediaBrush c = g.Dir > 0 ? CBull : CBear;
             if (ShadeRisk)
             {
-                if (g.Sl > 0) DrawRect(g.Tag + "RB", g.Bar, g.Entry, end, g.Sl, Brushes.Transparent, CStopLvl, TrFast);
-                DrawRect(g.Tag + "TB", g.Bar, g.Entry, end, g.Tp, Brushes.Transparent, CTarget, TrFast);
+                if (g.Sl > 0) DrawRect(g.Tag + "RB", g.Bar, g.Entry, end, g.Sl, Brushes.Transparent, CStopLvl, 14);
+                DrawRect(g.Tag + "TB", g.Bar, g.Entry, end, g.Tp, Brushes.Transparent, CTarget, 14);
             }
             else { Kill(g.Tag + "RB"); Kill(g.Tag + "TB"); }
             if (ShowLevels)
