@@ -232,7 +232,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         R.Add(Kv("Planned", SizeWords(budgetD, Math.Abs(s.Mid - (s.Dir == 1 ? s.Bot : s.Top)), pvD) + "  @ " + Px(s.Mid), PTone.Accent));
                         // The distance from the current close to the setup's stop. Zero or below
                         // means price is already at or past the stop, so no size is given.
-                        double pN = s.Dir == 1 ? Close[0] - (s.Dir == 1 ? s.Bot : s.Top) : (s.Dir == 1 ? s.Bot : s.Top) - Close[0];
+                        double pN = s.Dir == 1 ? Close[0] - s.Bot : s.Top - Close[0];
                         R.Add(Kv("If now", pN > 0 ? SizeWords(budgetD, pN, pvD) + "  @ " + Px(Close[0]) : "n/a - price is through the stop", PTone.Muted));
                         anySize = true;
                     }

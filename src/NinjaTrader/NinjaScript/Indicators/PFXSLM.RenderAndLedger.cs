@@ -38,7 +38,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // The width is clamped between 12 and 24 font-widths. For example, fs 12 gives a width
             // between 144 and 288, and within that range it follows the chart width minus the
             // margins.
-            float panelW = Math.Min(fs * 24f, Math.Max(fs * 12f, (float)ChartPanel.W - 2f * pad));
+            float panelW = Math.Min(fs * 24f, Math.Max(fs * 12f, ChartPanel.W - 2f * pad));
             float inner = panelW - 2f * ins;
             float labW = inner * 0.30f;
             DirectWrite.Factory fac = Core.Globals.DirectWriteFactory;
@@ -60,7 +60,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 rows = new List<PRow>(rows);
                 // The floor of six font-heights keeps a tiny chart from asking FitRows for zero
                 // height.
-                float maxH = Math.Max(fs * 6f, (float)ChartPanel.H - 2f * pad);
+                float maxH = Math.Max(fs * 6f, ChartPanel.H - 2f * pad);
                 Func<PRow, float> rowH = r =>
                 {
                     switch (r.K)
@@ -89,15 +89,15 @@ namespace NinjaTrader.NinjaScript.Indicators
                 for (int i = 0; i < rows.Count; i++) { hs[i] = rowH(rows[i]); panelH += hs[i]; }
                 panelH += ins * 0.60f;
                 float panelX = (PanelPos == GaldalinPanelPos.TopLeft || PanelPos == GaldalinPanelPos.BottomLeft)
-                    ? (float)ChartPanel.X + pad : (float)(ChartPanel.X + ChartPanel.W) - panelW - pad;
+                    ? ChartPanel.X + pad : ChartPanel.X + ChartPanel.W - panelW - pad;
                 float panelY = (PanelPos == GaldalinPanelPos.TopLeft || PanelPos == GaldalinPanelPos.TopRight)
-                    ? (float)ChartPanel.Y + pad : (float)(ChartPanel.Y + ChartPanel.H) - panelH - pad;
+                    ? ChartPanel.Y + pad : ChartPanel.Y + ChartPanel.H - panelH - pad;
                 // A panel docked at the bottom that is taller than the chart would start above the
                 // chart top. The clamp pins it at the top edge instead.
-                panelY = Math.Max(panelY, (float)ChartPanel.Y + pad);
+                panelY = Math.Max(panelY, ChartPanel.Y + pad);
                 // On a chart narrower than the panel, a right-docked panel would have a negative
                 // offset. This clamp keeps the left edge visible.
-                panelX = Math.Max(panelX, (float)ChartPanel.X + pad);
+                panelX = Math.Max(panelX, ChartPanel.X + pad);
 
                 using (var bBg    = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new Color4(0.071f, 0.078f, 0.094f, 0.94f)))
                 using (var bLine  = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new Color4(1f, 1f, 1f, 0.09f)))
@@ -388,7 +388,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// Every row records the exit-model settings, so rows produced under different settings can
         /// be told apart later.
         /// </summary>
-        private string ModelTag() => ("slm2.31|samebar=" + SameBar.ToString() + "|be=" + (RunBE ? "on" : "off") + "|time=" + (TimeExit ? TimeExitBars.ToString(CultureInfo.InvariantCulture) : "off") + "|eod=" + (UseFlat ? FlatHourNy.ToString("00") + ":" + FlatMinuteNy.ToString("00") : "off") + "|exits=next-open");
+        private string ModelTag() => "slm2.31|samebar=" + SameBar.ToString() + "|be=" + (RunBE ? "on" : "off") + "|time=" + (TimeExit ? TimeExitBars.ToString(CultureInfo.InvariantCulture) : "off") + "|eod=" + (UseFlat ? FlatHourNy.ToString("00") + ":" + FlatMinuteNy.ToString("00") : "off") + "|exits=next-open";
 
         private bool TryWriteRow(Sig g)
         {

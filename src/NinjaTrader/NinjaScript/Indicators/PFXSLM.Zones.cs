@@ -485,7 +485,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private void MarkSignal(bool isLong, string grade, string src)
         {
             string tag = "GALDALIN_A" + (sigSeq + 1);
-            string txt = (grade == "" ? "" : grade)
+            string txt = grade
                 + (SigEngineTag && src != "" ? " " + src : "")
                 + (NumberArrows ? " #" + (sigSeq + 1) : "");
             if (isLong) Draw.ArrowUp(this, tag, false, 0, Low[0] - TickOffset(2), CBull);
@@ -610,9 +610,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (OvFrac(a.Top, a.Bot, eZones[j].Top, eZones[j].Bot) >= thr)
                         if (OvTime(a.Left, CurrentBar + 3, eZones[j].Left, CurrentBar + 3) >= thr) ov = true;
                 }
-                if (!ov) DrawEZone(a, CurrentBar + 3, ShowZones ? 16 : 16);
+                if (!ov) DrawEZone(a, CurrentBar + 3, 16);
                 else if (HideOverlap) KillZone(a.Tag);
-                else DrawEZone(a, CurrentBar + 3, ShowZones ? 0 : 0);
+                else DrawEZone(a, CurrentBar + 3, 0);
             }
 
             for (int i = 0; i < traded.Count; i++)
