@@ -168,18 +168,18 @@ namespace NinjaTrader.NinjaScript.Indicators
 				if (CurrentBar - hiPool[i].Bar > SweepMaxAge || Close[0] > hiPool[i].Px) hiPool.RemoveAt(i);
 
 			double siRng = Math.Max(High[0] - Low[0], Tick);              // candle range
-			double siBody = Math.Min(Open[0], Close[0]) - Low[0];      // lower wick
-			double siUp = High[0] - Math.Max(Open[0], Close[0]);       // upper wick
+			double siLoWick = Math.Min(Open[0], Close[0]) - Low[0];      // lower wick
+			double siHiWick = High[0] - Math.Max(Open[0], Close[0]);       // upper wick
 			// SWEEP = wick beyond the pool, close back inside (wick-dominant)
 			double smallTail = atrNow * 0.05;
 			// Loops run backwards so RemoveAt(i) never skips the next pool.
 			for (int i = lowPool.Count - 1; i >= 0; i--)
 				if (Low[0] < lowPool[i].Px - smallTail && Close[0] > lowPool[i].Px &&
-				    (siBody / siRng) * 100.0 >= 30 && lowPool[i].Cnt >= 2)   // >=2 merged pools only
+				    (siLoWick / siRng) * 100.0 >= 30 && lowPool[i].Cnt >= 2)   // >=2 merged pools only
 				{ NoteSweep(-1, lowPool[i]); lowPool.RemoveAt(i); }
 			for (int i = hiPool.Count - 1; i >= 0; i--)
 				if (High[0] > hiPool[i].Px + smallTail && Close[0] < hiPool[i].Px &&
-				    (siUp / siRng) * 100.0 >= 30 && hiPool[i].Cnt >= 2)
+				    (siHiWick / siRng) * 100.0 >= 30 && hiPool[i].Cnt >= 2)
 				{ NoteSweep(1, hiPool[i]); hiPool.RemoveAt(i); }
 
 			double condHi = UseClose ? Close[0] : High[0];
@@ -399,10 +399,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 				// The entry mode decides readiness. With FirstTouch a setup is ready on any touch
 				// of the mid after the ChoCH; otherwise it must be tagged, on this bar or earlier,
 				// and close back past the mid.
-				bool prevTag = s.Touch;
+				bool firstTouch = s.Touch;
 				bool kill = false;
 				string killWhy = "";
-				Sig px = null;
+				Sig snap = null;
 				if (CurrentBar > s.GapBar && s.FirstTestBar < 0 && ZoneContact(s.Dir, s.Top, s.Bot, Low[0], High[0])) s.FirstTestBar = CurrentBar;
 				if (ctxOn && CurrentBar > s.ArmBar && ZoneContact(s.Dir, s.Top, s.Bot, Low[0], High[0])) { s.Contacts++; double zThk = s.Top - s.Bot; if (zThk > 0) s.MaxPen = Math.Max(s.MaxPen, (s.Dir == 1 ? s.Top - Low[0] : High[0] - s.Bot) / zThk * 100.0); }
 				if (TestBlocksEntry(ExcludeTestedZones, s.FirstTestBar, CurrentBar, s.ArmBar)) { kill = true; killWhy = "TestedZone"; }
@@ -413,7 +413,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				// push: how far price has run since this gap was armed
 				s.Push = s.Dir == 1 ? Math.Max(s.Push, High[0]) : Math.Min(s.Push, Low[0]);
 				if (!kill && CurrentBar - s.ArmBar > SetupExpiry) { kill = true; killWhy = "Expired"; }
-				bool ready = prevTag
+				bool ready = firstTouch
 					? CurrentBar > s.ChochBar && (s.Dir == 1 ? Low[0] <= s.Mid : High[0] >= s.Mid)
 					: s.Tag && (s.Dir == 1 ? Close[0] > s.Mid : Close[0] < s.Mid);
 				if (!kill && ApproachAtr > 0 && !s.Approached && !ready && !s.Tag && Math.Abs(Close[0] - s.Mid) <= ApproachAtr * atrNow)
@@ -453,7 +453,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						{
 							string dWhy;
 							string dh = DataHealth(out dWhy);
-							px = new Sig { Dir = s.Dir, Bar = CurrentBar, Entry = Close[0], Sl = zEdge, Time = Time[0], SetupId = s.Id,
+							snap = new Sig { Dir = s.Dir, Bar = CurrentBar, Entry = Close[0], Sl = zEdge, Time = Time[0], SetupId = s.Id,
 								Tp = rAct > 0 ? Instrument.MasterInstrument.RoundToTickSize(s.Dir == 1 ? Close[0] + TpRunR * rAct : Close[0] - TpRunR * rAct) : double.NaN,
 								GateBias = bGate, GateReady = gateConfirm, GapTimingBars = s.ChochBar - s.GapBar,
 								ZoneTested = s.FirstTestBar >= 0 && s.FirstTestBar < CurrentBar,
@@ -463,23 +463,23 @@ namespace NinjaTrader.NinjaScript.Indicators
 								RPlanTicks = rPlan / TickSize, RActTicks = rAct / TickSize, DataState = dh };
 							string sSeq; int sBtc, sCnt;
 							SweepContext(s.Dir, s.ChochBar, s.GapBar, out sSeq, out sBtc, out sCnt);
-							px.SweepSeq = sSeq; px.SweepBarsToChoch = sBtc; px.SweepCnt = sCnt;
+							snap.SweepSeq = sSeq; snap.SweepBarsToChoch = sBtc; snap.SweepCnt = sCnt;
 							double erv, vrv;
-							px.Regime = Regime(out erv, out vrv); px.Er = erv; px.VolRatio = vrv;
-							px.Contacts = s.Contacts; px.MaxPenPct = s.MaxPen;
-							px.Speed = CurrentBar >= 3 && atrNow > 0 ? s.Dir * (Close[0] - Close[3]) / 3.0 / atrNow : double.NaN;
-							px.RetestKind = double.IsNaN(px.Speed) ? "NA" : (Math.Abs(px.Speed) >= 0.5 ? "Sharp" : "Gradual") + (s.Contacts > 1 ? "+Repeat" : "");
-							px.VwapDist = SideDist(s.Dir, Close[0], SessVwap(), atrNow);
-							px.ChochVwapDist = SideDist(s.Dir, Close[0], AnchoredVwap(s.ChochBar), atrNow);
-							px.SessPhase = SessPhase(sessMin);
-							px.OnPos = WinPos(sOn, Close[0]); px.OrPos = WinPos(sOr, Close[0]); px.IbPos = WinPos(sIb, Close[0]);
+							snap.Regime = Regime(out erv, out vrv); snap.Er = erv; snap.VolRatio = vrv;
+							snap.Contacts = s.Contacts; snap.MaxPenPct = s.MaxPen;
+							snap.Speed = CurrentBar >= 3 && atrNow > 0 ? s.Dir * (Close[0] - Close[3]) / 3.0 / atrNow : double.NaN;
+							snap.RetestKind = double.IsNaN(snap.Speed) ? "NA" : (Math.Abs(snap.Speed) >= 0.5 ? "Sharp" : "Gradual") + (s.Contacts > 1 ? "+Repeat" : "");
+							snap.VwapDist = SideDist(s.Dir, Close[0], SessVwap(), atrNow);
+							snap.ChochVwapDist = SideDist(s.Dir, Close[0], AnchoredVwap(s.ChochBar), atrNow);
+							snap.SessPhase = SessPhase(sessMin);
+							snap.OnPos = WinPos(sOn, Close[0]); snap.OrPos = WinPos(sOr, Close[0]); snap.IbPos = WinPos(sIb, Close[0]);
 							if (rAct > 0)
 							{
 								string rk; int nob;
-								px.RoomR = RoomScan(s.Dir, Close[0], rAct, px.Tp, dayHi, dayLo, weekHi, weekLo, out rk, out nob);
-								px.RoomKind = rk; px.Obstacles = nob;
+								snap.RoomR = RoomScan(s.Dir, Close[0], rAct, snap.Tp, dayHi, dayLo, weekHi, weekLo, out rk, out nob);
+								snap.RoomKind = rk; snap.Obstacles = nob;
 							}
-							Checklist(px, s, atrNow);
+							Checklist(snap, s, atrNow);
 						}
 						if (UseBiasGate && bGate != 0 && bGate != s.Dir)
 						{
@@ -524,22 +524,22 @@ namespace NinjaTrader.NinjaScript.Indicators
 								// and target are rounded to tick.
 								PromoteTraded(s, ePx);
 								if (!HostQuiet) MarkSignal(s.Dir == 1, entryG, "SLM");
-								liveDir = s.Dir; liveEntry = ePx; liveStop = sl; liveT3 = tPx; liveBar = CurrentBar; liveStage = 0; liveBos = s.Push;
+								liveDir = s.Dir; liveEntry = ePx; liveStop = sl; liveTarget = tPx; liveBar = CurrentBar; liveStage = 0; liveBos = s.Push;
 								// sigSeq increases on every signal, so tags and alert ids stay
 								// unique within the run.
 								Sig ns = new Sig { OriginRealtime = Rt, Dir = s.Dir, Bar = CurrentBar, Bos = s.Push, ChochBar = s.ChochBar, Entry = ePx, Sl = sl, Tp = tPx, Seq = ++sigSeq, Tag = "GALDALIN_L" + sigSeq, Time = Time[0], SpreadAtSignal = SpreadNow(), GapAtr = atrNow > 0 ? (s.Top - s.Bot) / atrNow : double.NaN };
 								sigs.Add(ns);
-								if (px != null)
+								if (snap != null)
 								{
-									ns.SetupId = s.Id; ns.GateBias = px.GateBias; ns.GateReady = px.GateReady; ns.GapTimingBars = px.GapTimingBars; ns.ZoneTested = px.ZoneTested;
-									ns.Grade = entryG; ns.GradeWhy = px.GradeWhy; ns.ExtR = px.ExtR; ns.RPlanTicks = px.RPlanTicks; ns.RActTicks = px.RActTicks; ns.DataState = px.DataState; ns.RoomR = px.RoomR; ns.RoomKind = px.RoomKind; ns.Obstacles = px.Obstacles;
+									ns.SetupId = s.Id; ns.GateBias = snap.GateBias; ns.GateReady = snap.GateReady; ns.GapTimingBars = snap.GapTimingBars; ns.ZoneTested = snap.ZoneTested;
+									ns.Grade = entryG; ns.GradeWhy = snap.GradeWhy; ns.ExtR = snap.ExtR; ns.RPlanTicks = snap.RPlanTicks; ns.RActTicks = snap.RActTicks; ns.DataState = snap.DataState; ns.RoomR = snap.RoomR; ns.RoomKind = snap.RoomKind; ns.Obstacles = snap.Obstacles;
 									ns.GapTop = s.Top; ns.GapBot = s.Bot;
-									ns.SweepSeq = px.SweepSeq; ns.SweepBarsToChoch = px.SweepBarsToChoch; ns.SweepCnt = px.SweepCnt;
-									ns.SessPhase = px.SessPhase; ns.OnPos = px.OnPos; ns.OrPos = px.OrPos; ns.IbPos = px.IbPos;
-									ns.Regime = px.Regime; ns.Er = px.Er; ns.VolRatio = px.VolRatio;
-									ns.Contacts = px.Contacts; ns.MaxPenPct = px.MaxPenPct; ns.Speed = px.Speed; ns.RetestKind = px.RetestKind;
-									ns.VwapDist = px.VwapDist; ns.ChochVwapDist = px.ChochVwapDist;
-									ns.Checklist = px.Checklist; ns.CheckWhy = px.CheckWhy;
+									ns.SweepSeq = snap.SweepSeq; ns.SweepBarsToChoch = snap.SweepBarsToChoch; ns.SweepCnt = snap.SweepCnt;
+									ns.SessPhase = snap.SessPhase; ns.OnPos = snap.OnPos; ns.OrPos = snap.OrPos; ns.IbPos = snap.IbPos;
+									ns.Regime = snap.Regime; ns.Er = snap.Er; ns.VolRatio = snap.VolRatio;
+									ns.Contacts = snap.Contacts; ns.MaxPenPct = snap.MaxPenPct; ns.Speed = snap.Speed; ns.RetestKind = snap.RetestKind;
+									ns.VwapDist = snap.VwapDist; ns.ChochVwapDist = snap.ChochVwapDist;
+									ns.Checklist = snap.Checklist; ns.CheckWhy = snap.CheckWhy;
 									inspectLog.Add(ns);
 									while (inspectLog.Count > InspectKeep) inspectLog.RemoveAt(0);
 								}
@@ -565,7 +565,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				// With ExcludeTestedZones, any contact after the gap bar ends the setup even if it
 				// never triggered.
 				if (ExcludeTestedZones && s.FirstTestBar >= 0) { kill = true; if (killWhy == "") killWhy = "TestedZone"; }
-				if (kill) EndSetup(i, killWhy == "" ? "Other" : killWhy, killWhy == "Triggered" ? null : px);
+				if (kill) EndSetup(i, killWhy == "" ? "Other" : killWhy, killWhy == "Triggered" ? null : snap);
 			}
 
 			// equal highs / equal lows held until price closes through
@@ -645,7 +645,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			foreach (Sig g in sigs)
 				if (!g.Done && g.Bar == liveBar)
 					liveStage = g.Stage;
-			if (liveDir != 0 && !sigs.Any(x => !x.Done && x.Bar == liveBar)) { liveDir = 0; liveBos = liveT3 = liveStop = liveEntry = double.NaN; liveBar = -1; liveStage = 0; }
+			if (liveDir != 0 && !sigs.Any(x => !x.Done && x.Bar == liveBar)) { liveDir = 0; liveBos = liveTarget = liveStop = liveEntry = double.NaN; liveBar = -1; liveStage = 0; }
 			liveStageS[0] = liveStage;
 
 			if (ShowStruct && bosBull && lastSHbar >= 0) DrawStruct(lastSHbar, lastSH, "BOS");

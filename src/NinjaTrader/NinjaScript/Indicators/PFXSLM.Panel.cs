@@ -178,23 +178,23 @@ namespace NinjaTrader.NinjaScript.Indicators
             // others are counted in a summary row.
             for (int i = 0; i < open.Count && i < LiveShown; i++)
             {
-                var S3 = open[i]; any = true;
+                var sig = open[i]; any = true;
                 // Open profit is measured in R, that is, in multiples of the entry-to-stop
                 // distance. With a zero stop distance it reads 0 instead of dividing by zero.
-                double wSL3 = Math.Abs(S3.Entry - S3.Sl), live = wSL3 > 0 ? (S3.Dir == 1 ? Close[0] - S3.Entry : S3.Entry - Close[0]) / wSL3 : 0;
+                double stopDist = Math.Abs(sig.Entry - sig.Sl), live = stopDist > 0 ? (sig.Dir == 1 ? Close[0] - sig.Entry : sig.Entry - Close[0]) / stopDist : 0;
                 // Once break-even is on and the signal has reached stage 1, the stop is shown at
                 // entry.
-                bool bePromoted = RunBE && S3.Stage >= 1;
-                if (i > 0) R.Add(Det(Kv((S3.Dir > 0 ? "Long" : "Short") + " #" + S3.Seq, Px(S3.Entry) + " → " + Px(S3.Tp) + "   " + Signed(live) + (bePromoted ? "  BE" : ""), live > 0 ? PTone.Good : live < 0 ? PTone.Bad : PTone.Muted), 1));
+                bool bePromoted = RunBE && sig.Stage >= 1;
+                if (i > 0) R.Add(Det(Kv((sig.Dir > 0 ? "Long" : "Short") + " #" + sig.Seq, Px(sig.Entry) + " → " + Px(sig.Tp) + "   " + Signed(live) + (bePromoted ? "  BE" : ""), live > 0 ? PTone.Good : live < 0 ? PTone.Bad : PTone.Muted), 1));
                 else
                 {
-                    R.Add(Kv((S3.Dir > 0 ? "Long" : "Short") + " #" + S3.Seq, Px(S3.Entry) + "  →  " + Px(S3.Tp), DirTone(S3.Dir)));
-                    R.Add(Kv("Now", Signed(live) + "   " + (CurrentBar - S3.Bar) + " bars", live > 0 ? PTone.Good : live < 0 ? PTone.Bad : PTone.Muted));
-                    R.Add(Kv("Stop", Px(bePromoted ? S3.Entry : S3.Sl) + (bePromoted ? "   BE" : ""), bePromoted ? PTone.Good : 0));
-                    if (S3.Grade != "") R.Add(Det(Kv("Grade", S3.Grade + "   bias " + (S3.GateReady ? (S3.GradeWhy.Contains("bias=1") ? "✓" : "✗") : "n/a") + "  legacy timing " + (S3.GradeWhy.Contains("timing=1") ? "✓" : "✗") + (double.IsNaN(S3.ExtR) ? "" : "  ext " + (S3.ExtR >= 0 ? "+" : "") + S3.ExtR.ToString("0.00") + "R"), 0), 1));
+                    R.Add(Kv((sig.Dir > 0 ? "Long" : "Short") + " #" + sig.Seq, Px(sig.Entry) + "  →  " + Px(sig.Tp), DirTone(sig.Dir)));
+                    R.Add(Kv("Now", Signed(live) + "   " + (CurrentBar - sig.Bar) + " bars", live > 0 ? PTone.Good : live < 0 ? PTone.Bad : PTone.Muted));
+                    R.Add(Kv("Stop", Px(bePromoted ? sig.Entry : sig.Sl) + (bePromoted ? "   BE" : ""), bePromoted ? PTone.Good : 0));
+                    if (sig.Grade != "") R.Add(Det(Kv("Grade", sig.Grade + "   bias " + (sig.GateReady ? (sig.GradeWhy.Contains("bias=1") ? "✓" : "✗") : "n/a") + "  legacy timing " + (sig.GradeWhy.Contains("timing=1") ? "✓" : "✗") + (double.IsNaN(sig.ExtR) ? "" : "  ext " + (sig.ExtR >= 0 ? "+" : "") + sig.ExtR.ToString("0.00") + "R"), 0), 1));
                     // The checklist's own components and defects, for a live signal as much as a frozen replay
-                    if (S3.Checklist != "") { R.Add(Det(Kv("Check", S3.Checklist, PTone.Accent), 1)); R.Add(Note(CheckWords(S3.CheckWhy))); }
-                    if (S3.Obstacles >= 0 || S3.RoomKind != "") R.Add(Det(Kv("Room", RoomWords(S3.RoomR, S3.RoomKind, S3.Obstacles).Substring(6)), 1));
+                    if (sig.Checklist != "") { R.Add(Det(Kv("Check", sig.Checklist, PTone.Accent), 1)); R.Add(Note(CheckWords(sig.CheckWhy))); }
+                    if (sig.Obstacles >= 0 || sig.RoomKind != "") R.Add(Det(Kv("Room", RoomWords(sig.RoomR, sig.RoomKind, sig.Obstacles).Substring(6)), 1));
                 }
             }
             if (open.Count > LiveShown) R.Add(Kv("", "+" + (open.Count - LiveShown) + " more open signal(s)", PTone.Muted));
@@ -203,9 +203,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 // Any outcome other than TP or SL counts as X. X results still add to total R but
                 // are left out of the win rate.
-                int ww = 0, ll = 0, ex = 0; double tr = 0; foreach (var w in sigs) if (w.Done) { if (w.Outcome == "TP") ww++; else if (w.Outcome == "SL") ll++; else ex++; tr += w.R; }
-                int nn = ww + ll + ex; if (nn == 0) R.Add(Note("No finished signals yet (last " + SignalKeep + ")"));
-                else R.Add(new PRow { K = PRowKind.Hero, L = Signed(tr), T = tr > 0 ? PTone.Good : tr < 0 ? PTone.Bad : PTone.Muted, V = "last " + nn + "   " + ww + "W  " + ll + "L" + (ex > 0 ? "  " + ex + "X" : "") + "   win " + (ww + ll > 0 ? (100.0 * ww / (ww + ll)).ToString("0") : "–") + "%" });
+                int wins = 0, losses = 0, other = 0; double totalR = 0; foreach (var w in sigs) if (w.Done) { if (w.Outcome == "TP") wins++; else if (w.Outcome == "SL") losses++; else other++; totalR += w.R; }
+                int finished = wins + losses + other; if (finished == 0) R.Add(Note("No finished signals yet (last " + SignalKeep + ")"));
+                else R.Add(new PRow { K = PRowKind.Hero, L = Signed(totalR), T = totalR > 0 ? PTone.Good : totalR < 0 ? PTone.Bad : PTone.Muted, V = "last " + finished + "   " + wins + "W  " + losses + "L" + (other > 0 ? "  " + other + "X" : "") + "   win " + (wins + losses > 0 ? (100.0 * wins / (wins + losses)).ToString("0") : "–") + "%" });
                 // Filter status: why nothing shows up
                 var held = new List<string>();
                 // Ended(g) counts the setups that closed for each reason. Only reasons with a

@@ -221,7 +221,7 @@ public string RetestKind="", Checklist="", CheckWhy="";
         double displayStop=double.NaN, displayTrigger=double.NaN;
         volatile TeldeRa.SlmDisplay.Result[] executionResults=new TeldeRa.SlmDisplay.Result[0];
         volatile TeldeRa.SlmDisplay.Result[] modelResults=new TeldeRa.SlmDisplay.Result[0];
-        double liveEntry=double.NaN, liveStop=double.NaN, liveT3=double.NaN;
+        double liveEntry=double.NaN, liveStop=double.NaN, liveTarget=double.NaN;
         double liveBos=double.NaN;
         double midOpen=double.NaN, nyAmOpen=double.NaN;
         int dayStartBar=-1, wkStartBar=-1;
