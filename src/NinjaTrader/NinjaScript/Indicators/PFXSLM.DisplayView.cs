@@ -96,7 +96,6 @@ namespace NinjaTrader.NinjaScript.Indicators
                     .Where(z => (z.Breaker ? -z.Dir : z.Dir) == dir)
                     .OrderBy(z => Math.Max(0, Math.Max(z.Bot - Close[0], Close[0] - z.Top)))
                     .ThenByDescending(z => z.Born)
-                    .ToArray()
                     .FirstOrDefault(z => Math.Max(0, Math.Max(z.Bot - Close[0], Close[0] - z.Top)) <= band);
                 if (nearest != null)
                     nearZones.Add(nearest.Tag);
@@ -114,7 +113,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     shownMarks.Add(mark.Tag);
             }
 
-            List<EZone> contextZones = eZones.Concat(spent).ToList()
+            List<EZone> contextZones = eZones.Concat(spent)
                 .Where(z => z.ContextOnly && !active.Contains(z.Tag))
                 .OrderByDescending(z => z.EndTime)
                 .ToList();
