@@ -358,7 +358,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             if (State == State.SetDefaults)
             {
-                Description = "GALDALIN Structure & Liquidity Model 2.31 (detection Pine 3.69, risk MT5 5.10). Signals, levels, context, alerts, forward-test ledger. No orders.";
+                Description = "GALDALIN Structure & Liquidity Model " + Version + " (detection Pine " + PineRef + ", risk " + RiskRef + "). Signals, levels, context, alerts, forward-test ledger. No orders.";
                 Name = "GALDALIN SLM";
                 Calculate = Calculate.OnBarClose;
                 ResultPills = true;
@@ -517,7 +517,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (BarsArray.Length < 8)
                     Print("GALDALIN SLM: ⚠ expected 8 data series, got " + BarsArray.Length + " - reads will point at the wrong timeframe. The host's AddDataSeries conditions no longer match the indicator's.");
                 else
-                    Print("GALDALIN SLM 2.31: 7 added series" + (NeedDayWeek ? " day+week" : "") + (NeedBias ? " bias3" : "") + (NeedGate ? " gate" : "") + (NeedM1 ? " M1" : ""));
+                    Print("GALDALIN SLM " + Version + ": 7 added series" + (NeedDayWeek ? " day+week" : "") + (NeedBias ? " bias3" : "") + (NeedGate ? " gate" : "") + (NeedM1 ? " M1" : ""));
                 nyTz = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
                 ctxOn = LedgerOn || ShowPanel || ShowSessMap || ShowVwap || InspectSignal > 0;
                 using (SHA256 sha = SHA256.Create())

@@ -109,7 +109,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             var R = new List<PRow>();
             string why; string hw = DataHealth(out why);
             // The header tone follows data health: Good when OK, Warn while warming, and Bad otherwise.
-            R.Add(Hd("GALDALIN SLM", "2.31  ·  " + Instrument.MasterInstrument.Name + " " + BarsPeriod.Value + "m", hw == "OK" ? PTone.Good : hw == "WARMING" ? PTone.Warn : PTone.Bad));
+            R.Add(Hd("GALDALIN SLM", Version + "  ·  " + Instrument.MasterInstrument.Name + " " + BarsPeriod.Value + "m", hw == "OK" ? PTone.Good : hw == "WARMING" ? PTone.Warn : PTone.Bad));
             if (hw != "OK") { R.Add(Kv("Data", hw, hw == "WARMING" ? PTone.Warn : PTone.Bad));
                 if (why != "") R.Add(Note(why)); }
             // ---- inspector only: freeze the panel on a closed signal for static audit capture ----

@@ -495,7 +495,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// </summary>
         public override string DisplayName
         {
-            get { return "GALDALIN SLM 2.31"; }
+            get { return "GALDALIN SLM " + Version; }
         }
 
         /// <summary>

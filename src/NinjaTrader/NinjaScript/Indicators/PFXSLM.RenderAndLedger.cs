@@ -388,7 +388,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// Every row records the exit-model settings, so rows produced under different settings can
         /// be told apart later.
         /// </summary>
-        private string ModelTag() => "slm2.31|samebar=" + SameBar.ToString() + "|be=" + (RunBE ? "on" : "off") + "|time=" + (TimeExit ? TimeExitBars.ToString(CultureInfo.InvariantCulture) : "off") + "|eod=" + (UseFlat ? FlatHourNy.ToString("00") + ":" + FlatMinuteNy.ToString("00") : "off") + "|exits=next-open";
+        private string ModelTag() => "slm" + Version + "|samebar=" + SameBar.ToString() + "|be=" + (RunBE ? "on" : "off") + "|time=" + (TimeExit ? TimeExitBars.ToString(CultureInfo.InvariantCulture) : "off") + "|eod=" + (UseFlat ? FlatHourNy.ToString("00") + ":" + FlatMinuteNy.ToString("00") : "off") + "|exits=next-open";
 
         private bool TryWriteRow(Sig g)
         {

@@ -83,7 +83,7 @@ public string RetestKind="", Checklist="", CheckWhy="";
         List<PRow> rows=panelRows;
         if (!ExecutionDisplay)
         {
-            TeldeRa.SlmDisplay.Card card=new TeldeRa.SlmDisplay.Card{Title="GALDALIN SLM",Subtitle="2.31 · "+Instrument.FullName+" · "+BarsPeriod.Value+"m · MODEL",HeroLabel="MODEL RESULTS",Hero="No completed signals",CompactModel=true,FontSize=PanelTextSize,Visible=ShowPanel,RightAligned=PanelPos==GaldalinPanelPos.TopRight || PanelPos==GaldalinPanelPos.BottomRight,Bottom=PanelPos==GaldalinPanelPos.BottomRight || PanelPos==GaldalinPanelPos.BottomLeft};
+            TeldeRa.SlmDisplay.Card card=new TeldeRa.SlmDisplay.Card{Title="GALDALIN SLM",Subtitle=Version+" · "+Instrument.FullName+" · "+BarsPeriod.Value+"m · MODEL",HeroLabel="MODEL RESULTS",Hero="No completed signals",CompactModel=true,FontSize=PanelTextSize,Visible=ShowPanel,RightAligned=PanelPos==GaldalinPanelPos.TopRight || PanelPos==GaldalinPanelPos.BottomRight,Bottom=PanelPos==GaldalinPanelPos.BottomRight || PanelPos==GaldalinPanelPos.BottomLeft};
             // A Hero row is the model summary; the last one shown becomes the card hero.
             PRow recent=rows==null?null:rows.LastOrDefault(r=>r.K==PRowKind.Hero);
             if (recent!=null){card.Hero=recent.L;card.HeroDetail=recent.V;card.Tone=recent.T;}

@@ -684,7 +684,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 string config = ConfigText();
                 string text = "run=" + auditRunId
-                    + "\nindicator=GALDALIN SLM 2.31 (" + ModelTag() + ")"
+                    + "\nindicator=GALDALIN SLM " + Version + " (" + ModelTag() + ")"
                     + "\ninstrument=" + Instrument.MasterInstrument.Name
                     + "\nprimary=" + BarsPeriod.Value.ToString() + "m"
                     + "\nplatformTz=" + NinjaTrader.Core.Globals.GeneralOptions.TimeZoneInfo.Id
